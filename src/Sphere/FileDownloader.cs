@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
+using Syletro.Sphere;
 
 namespace Sphere {
     public class FileDownloader {
