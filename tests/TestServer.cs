@@ -72,7 +72,7 @@ namespace Syletro.Sphere.Tests
 		private static void Write(NetworkStream stream, string status, string headers, byte[] body)
 		{
 			byte[] head = Encoding.ASCII.GetBytes(string.Format(
-				"HTTP/1.1 {0}\r\n{1}Content-Length: {2}\r\nConnection: close\r\n\r\n", status, headers, body.Length));
+				"HTTP/1.1 {0}\r\n{1}Content-Length: {2}\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n", status, headers, body.Length));
 			stream.Write(head, 0, head.Length);
 			stream.Write(body, 0, body.Length);
 		}

@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Syletro.Sphere.Tests
+{
+	/// <summary>
+	/// Загрузчик так, как его создаёт COM-клиент, на репозитории примера. Обработчик AssemblyResolve
+	/// привязан к первому загрузчику процесса, поэтому адрес репозитория у всех тестов один
+	/// </summary>
+	public class LoaderTests
+	{
+		private const string AssemblyName = "ExampleModules, Version=1.0.0.0, Culture=neutral, PublicKeyToken=ae882b19f0871a7e";
+		private static readonly string Repository = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/repository"));
+		private static readonly string ModulePath = Path.Combine(@"ExampleModules", "1.0.0.0_ae882b19f0871a7e", "ExampleModules.dll");
+		private static readonly string CacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sphere", "ModuleCache", ModulePath);
+		private static readonly TestServer Server = new TestServer(Repository);
+
+		static LoaderTests()
+		{
+			SetRepositoryUrl(Server.Url);
+			// Ждём, пока первый загрузчик загрузит каталог и подключит обработчик
+			Assert.Throws<Exception>(() => new Loader().LoadModule(string.Empty, string.Empty));
+		}
+
+		[Fact]
+		public void LoadModuleCreatesTheTypeFromTheDownloadedAssembly()
+		{
+			File.Delete(CacheFile);
+
+			object module = new Loader().LoadModule("Greeting", "1.0");
+
+			Assert.Equal("Hello from the Greeting module", module.ToString());
+			Assert.True(File.Exists(CacheFile));
+		}
+
+		[Fact]
+		public void LoadModuleNamesAnUnknownNameAndVersion()
+		{
+			Exception exception = Assert.Throws<Exception>(() => new Loader().LoadModule("Greeting", "9.9"));
+			Assert.Equal("Не удается найти необходимый модуль: Greeting version 9.9.", exception.Message);
+		}
+
+		[Fact]
+		public void LoadModuleWithoutCatalogSaysTheComponentIsNotInstalled()
+		{
+			SetRepositoryUrl(Server.Url + "/nowhere");
+			try
+			{
+				Exception exception = Assert.Throws<Exception>(() => new Loader().LoadModule("Greeting", "1.0"));
+				Assert.Equal("Компонент \"Сфера\" не установлен или установлена старая версия.", exception.Message);
+			}
+			finally
+			{
+				SetRepositoryUrl(Server.Url);
+			}
+		}
+
+		[Fact]
+		public void VersionIsMajorAndMinor()
+		{
+			Assert.Equal("1.0", new Loader().Version);
+		}
+
+		[Fact]
+		public void LoaderLogsItsRepository()
+		{
+			new Loader();
+
+			string expected = "^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\\.\\d{3} INFO   Путь к репозиторию: " + Regex.Escape(Server.Url) + "\r?$";
+			string logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sphere", "edi.loader.log");
+			for (int i = 0; i < 100 && !Regex.IsMatch(ReadShared(logFile), expected, RegexOptions.Multiline); i++)
+				Thread.Sleep(50);
+			Assert.Matches(new Regex(expected, RegexOptions.Multiline), ReadShared(logFile));
+		}
+
+		[Fact]
+		public void GetAssemblyRefusesXmlSerializersAndNamesWithoutToken()
+		{
+			var cache = new AssemblyCache(Server.Url);
+
+			Assert.Null(cache.GetAssembly("ExampleModules.XmlSerializers, Version=1.0.0.0, Culture=neutral, PublicKeyToken=ae882b19f0871a7e"));
+			Assert.Null(cache.GetAssembly("ExampleModules, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null"));
+		}
+
+		[Fact]
+		public void GetAssemblyDeletesAnAssemblyChangedAfterSigning()
+		{
+			string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			byte[] bytes = File.ReadAllBytes(Path.Combine(Repository, ModulePath));
+			bytes[Encoding.GetEncoding(28591).GetString(bytes).IndexOf("H\0e\0l\0l\0o", StringComparison.Ordinal)] ^= 1;
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, ModulePath)));
+			File.WriteAllBytes(Path.Combine(root, ModulePath), bytes);
+			File.Delete(CacheFile);
+
+			using (var server = new TestServer(root))
+				Assert.Null(new AssemblyCache(server.Url).GetAssembly(AssemblyName));
+
+			Assert.False(File.Exists(CacheFile));
+			Directory.Delete(root, true);
+		}
+
+		private static void SetRepositoryUrl(string url)
+		{
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Syletro\SphereClient\"))
+				key.SetValue("RepositoryUrl", url);
+		}
+
+		private static string ReadShared(string path)
+		{
+			using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+			using (var reader = new StreamReader(stream))
+				return reader.ReadToEnd();
+		}
+	}
+}
