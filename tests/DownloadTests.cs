@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Security.Windows.Forms;
 using Xunit;
@@ -56,11 +57,10 @@ namespace Syletro.Sphere.Tests
 		[Fact]
 		public void DownloadUIReturnsTheServedBytesWithItsWindowUp()
 		{
-			DownloadForm shown = null;
-			ThreadPool.QueueUserWorkItem(state => shown = WaitFor<DownloadForm>());
+			Task<DownloadForm> shown = Task.Run(() => WaitFor<DownloadForm>());
 
 			Assert.Equal(_content, new FileDownloader(_server.Url + "/file.bin", "file").DownloadUI());
-			Assert.NotNull(shown);
+			Assert.NotNull(shown.Result);
 		}
 
 		[Fact]
@@ -72,14 +72,17 @@ namespace Syletro.Sphere.Tests
 			var downloader = new FileDownloader("http://repository.example/file.bin", "file");
 			try
 			{
-				Answer(null, null);
+				Task<int> showings = Answer();
 				Assert.Null(downloader.Download());
+				Assert.Equal(1, showings.Result);
 
-				Answer("user", "wrong", "user", "wrong", "user", "wrong");
+				showings = Answer("user", "wrong", "user", "wrong", "user", "wrong");
 				Assert.Null(downloader.Download());
+				Assert.Equal(3, showings.Result);
 
-				Answer("user", "wrong", "user", "secret");
+				showings = Answer("user", "wrong", "user", "secret");
 				Assert.Equal(_content, downloader.Download());
+				Assert.Equal(2, showings.Result);
 			}
 			finally
 			{
@@ -88,33 +91,40 @@ namespace Syletro.Sphere.Tests
 		}
 
 		/// <summary>
-		/// Отвечает на следующие показы окна запроса учётных данных парами имя-пароль, null - Отмена
+		/// Отвечает на показы окна запроса учётных данных парами имя-пароль, после них - Отмена;
+		/// возвращает число показов
 		/// </summary>
-		private static void Answer(params string[] answers)
+		private static Task<int> Answer(params string[] answers)
 		{
-			ThreadPool.QueueUserWorkItem(state =>
+			return Task.Run(() =>
 			{
 				var shown = new AutoResetEvent(false);
+				var disposed = new ManualResetEvent(false);
 				UserCredentialsDialog dialog = WaitFor<UserCredentialsDialog>();
-				dialog.Invoke((Action)(() => dialog.VisibleChanged += (s, e) => { if (dialog.Visible) shown.Set(); }));
-				for (int i = 0; i < answers.Length; i += 2)
+				dialog.Invoke((Action)(() =>
 				{
-					if (i > 0)
-						shown.WaitOne(10000);
-					string user = answers[i], password = answers[i + 1];
+					dialog.VisibleChanged += (s, e) => { if (dialog.Visible) shown.Set(); };
+					dialog.Disposed += (s, e) => disposed.Set();
+				}));
+				int showings = 0;
+				do
+				{
+					int answer = showings++ * 2;
 					dialog.Invoke((Action)(() =>
 					{
-						if (user == null)
+						if (answer >= answers.Length)
 						{
 							((Button)dialog.CancelButton).PerformClick();
 							return;
 						}
 						TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
-						boxes[0].Text = user;
-						boxes[1].Text = password;
+						boxes[0].Text = answers[answer];
+						boxes[1].Text = answers[answer + 1];
 						((Button)dialog.AcceptButton).PerformClick();
 					}));
 				}
+				while (WaitHandle.WaitAny(new WaitHandle[] { shown, disposed }) == 0);
+				return showings;
 			});
 		}
 
