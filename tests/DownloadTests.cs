@@ -101,9 +101,16 @@ namespace Syletro.Sphere.Tests
 				var shown = new AutoResetEvent(false);
 				var disposed = new ManualResetEvent(false);
 				UserCredentialsDialog dialog = WaitFor<UserCredentialsDialog>();
+				bool hidden = false;
 				dialog.Invoke((Action)(() =>
 				{
-					dialog.VisibleChanged += (s, e) => { if (dialog.Visible) shown.Set(); };
+					// Mono может сообщить о показе дважды: новым показом считается только показ после скрытия
+					dialog.VisibleChanged += (s, e) =>
+					{
+						if (dialog.Visible && hidden)
+							shown.Set();
+						hidden = !dialog.Visible;
+					};
 					dialog.Disposed += (s, e) => disposed.Set();
 				}));
 				int showings = 0;
