@@ -71,11 +71,12 @@ namespace Syletro.Sphere.Tests
 		{
 			new Loader();
 
-			string expected = "^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\\.\\d{3} INFO   Путь к репозиторию: " + Regex.Escape(Server.Url) + "\r?$";
+			var expected = new Regex("^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\\.\\d{3} INFO   Путь к репозиторию: " + Regex.Escape(Server.Url) + "\r?$", RegexOptions.Multiline);
 			string logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sphere", "edi.loader.log");
-			for (int i = 0; i < 100 && !Regex.IsMatch(ReadShared(logFile), expected, RegexOptions.Multiline); i++)
+			string log;
+			for (int i = 0; !expected.IsMatch(log = ReadShared(logFile)) && i < 100; i++)
 				Thread.Sleep(50);
-			Assert.Matches(new Regex(expected, RegexOptions.Multiline), ReadShared(logFile));
+			Assert.Matches(expected, log);
 		}
 
 		[Fact]
