@@ -1,16 +1,19 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
+using OldAssemblyCache = Sphere.AssemblyCache;
+using OldLoader = Sphere.Loader;
 
 namespace Syletro.Sphere.Tests
 {
 	/// <summary>
-	/// Загрузчик так, как его создаёт COM-клиент, на репозитории примера. Обработчик AssemblyResolve
-	/// привязан к первому загрузчику процесса, поэтому адрес репозитория у всех тестов один
+	/// Загрузчик так, как его создаёт COM-клиент, на репозитории примера. Первый загрузчик процесса
+	/// не получает каталог: модули должны загружаться и через следующие загрузчики
 	/// </summary>
 	public class LoaderTests
 	{
@@ -22,9 +25,10 @@ namespace Syletro.Sphere.Tests
 
 		static LoaderTests()
 		{
-			SetRepositoryUrl(Server.Url);
-			// Ждём, пока первый загрузчик загрузит каталог и подключит обработчик
+			SetRepositoryUrl(Server.Url + "/nowhere");
+			// Первый загрузчик не получает каталог, но подключает обработчик
 			Assert.Throws<Exception>(() => new Loader().LoadModule(string.Empty, string.Empty));
+			SetRepositoryUrl(Server.Url);
 		}
 
 		[Fact]
@@ -53,6 +57,10 @@ namespace Syletro.Sphere.Tests
 			{
 				Exception exception = Assert.Throws<Exception>(() => new Loader().LoadModule("Greeting", "1.0"));
 				Assert.Equal("Компонент \"Сфера\" не установлен или установлена старая версия.", exception.Message);
+
+				// Обработчик старой копии, подключённый без каталога, не мешает поиску сборок
+				Assert.Throws<Exception>(() => new OldLoader().LoadModule("Greeting", "1.0"));
+				Assert.Throws<FileNotFoundException>(() => Assembly.Load("Missing, Version=1.0.0.0, Culture=neutral, PublicKeyToken=0011223344556677"));
 			}
 			finally
 			{
@@ -99,9 +107,13 @@ namespace Syletro.Sphere.Tests
 			File.Delete(CacheFile);
 
 			using (var server = new TestServer(root))
+			{
 				Assert.Null(new AssemblyCache(server.Url).GetAssembly(AssemblyName));
+				Assert.False(File.Exists(CacheFile));
+				Assert.Null(new OldAssemblyCache(server.Url).GetAssembly(AssemblyName));
+				Assert.False(File.Exists(CacheFile));
+			}
 
-			Assert.False(File.Exists(CacheFile));
 			Directory.Delete(root, true);
 		}
 

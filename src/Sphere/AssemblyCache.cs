@@ -77,6 +77,12 @@ namespace Sphere
                     Directory.CreateDirectory(directoryName);
                 Log.Info("Сохраняем загруженный файл в кеш {0}, {1} bytes", filePath, content.Length);
                 File.WriteAllBytes(filePath, content);
+                if (!Syletro.Sphere.AssemblyCache.IsValidAssemblyFile(filePath, assemblyName))
+                {
+                    Log.Error("Сборка {0} не прошла проверку имени и подписи, файл будет удален", assemblyName);
+                    File.Delete(filePath);
+                    return null;
+                }
             }
             return Assembly.LoadFile(filePath);
         }

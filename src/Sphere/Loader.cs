@@ -40,7 +40,7 @@ namespace Sphere
 
         private readonly Thread _initLoaderThread;
         private readonly string _repositoryUrl;
-        private AssemblyCache _cache;
+        private static AssemblyCache _cache;
         private ModuleLibrary _library;
 
         public Loader()
@@ -83,7 +83,7 @@ namespace Sphere
             }
             var type = Type.GetType(string.Format("{0}, {1}",
                 module.TypeName,
-                module.AssemblyName));
+                module.AssemblyName), true);
 
             return Activator.CreateInstance(type);
         }
@@ -132,6 +132,8 @@ namespace Sphere
         private Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
         {
             Log.Info("Запрос на поиск сборки: {0}", args.Name);
+            if (_cache == null)
+                return null;
             return _cache.GetAssembly(args.Name);
         }
     }

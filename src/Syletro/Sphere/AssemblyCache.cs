@@ -159,7 +159,7 @@ namespace Syletro.Sphere
 		/// <summary>
 		/// Проверяет, что файл содержит сборку с указанным именем и корректной строгой подписью
 		/// </summary>
-		private static bool IsValidAssemblyFile(string path, string assemblyName)
+		internal static bool IsValidAssemblyFile(string path, string assemblyName)
 		{
 			bool wasVerified = false;
 			// The name comparison runs first; the native signature check is only reached when the

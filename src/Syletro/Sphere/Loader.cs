@@ -46,9 +46,9 @@ namespace Syletro.Sphere
 		private readonly string _repositoryUrl;
 
 		/// <summary>
-		/// Кэширующий провайдер
+		/// Кэширующий провайдер, общий для всех загрузчиков процесса
 		/// </summary>
-		private AssemblyCache _cache;
+		private static AssemblyCache _cache;
 
 		/// <summary>
 		/// Каталог доступных модулей
@@ -102,7 +102,7 @@ namespace Syletro.Sphere
 
 			// The type is resolved by its assembly-qualified name, which triggers AssemblyResolve
 			// and so the cache download when the assembly is not found by probing.
-			return Activator.CreateInstance(Type.GetType(string.Format(@"{0}, {1}", module.TypeName, module.AssemblyName)));
+			return Activator.CreateInstance(Type.GetType(string.Format(@"{0}, {1}", module.TypeName, module.AssemblyName), true));
 		}
 
 		/// <summary>
@@ -193,8 +193,8 @@ namespace Syletro.Sphere
 		}
 
 		/// <summary>
-		/// The handler is bound to the first Loader instance that attaches it, so its _cache serves
-		/// every later resolve.
+		/// The handler is attached once per process and serves every resolve from the shared _cache,
+		/// so a later Loader that got its catalog serves it even when the first one did not.
 		/// </summary>
 		private Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
 		{
