@@ -61,6 +61,9 @@ namespace Syletro.Sphere.Tests
 
 			Assert.Equal(_content, new FileDownloader(_server.Url + "/file.bin", "file").DownloadUI());
 			Assert.NotNull(shown.Result);
+
+			_server.WithoutLength = true;
+			Assert.Equal(_content, new FileDownloader(_server.Url + "/file.bin", "file").DownloadUI());
 		}
 
 		[Fact]

@@ -9,7 +9,8 @@ namespace Syletro.Sphere.Tests
 {
 	/// <summary>
 	/// HTTP-сервер на 127.0.0.1, отдающий файлы из каталога; как прокси отвечает на абсолютные
-	/// адреса сам и, если задан ProxyAuthorization, требует его (407) до правильного ответа
+	/// адреса сам и, если задан ProxyAuthorization, требует его (407) до правильного ответа;
+	/// при WithoutLength ответ идёт без Content-Length, до закрытия соединения
 	/// </summary>
 	internal sealed class TestServer : IDisposable
 	{
@@ -24,6 +25,8 @@ namespace Syletro.Sphere.Tests
 		}
 
 		public string ProxyAuthorization { get; set; }
+
+		public bool WithoutLength { get; set; }
 
 		public string Url
 		{
@@ -69,10 +72,10 @@ namespace Syletro.Sphere.Tests
 				Write(stream, "404 Not Found", string.Empty, new byte[0]);
 		}
 
-		private static void Write(NetworkStream stream, string status, string headers, byte[] body)
+		private void Write(NetworkStream stream, string status, string headers, byte[] body)
 		{
 			byte[] head = Encoding.ASCII.GetBytes(string.Format(
-				"HTTP/1.1 {0}\r\n{1}Content-Length: {2}\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n", status, headers, body.Length));
+				"HTTP/1.1 {0}\r\n{1}{2}Connection: close\r\nProxy-Connection: close\r\n\r\n", status, headers, WithoutLength ? string.Empty : "Content-Length: " + body.Length + "\r\n"));
 			stream.Write(head, 0, head.Length);
 			stream.Write(body, 0, body.Length);
 		}

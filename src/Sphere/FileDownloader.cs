@@ -64,7 +64,7 @@ namespace Sphere {
                     while ((length = inp.Read(buffer, 0, buffer.Length)) > 0) {
                         outp.Write(buffer, 0, length);
                         readed += length;
-                        if (_form != null) {
+                        if (_form != null && fullLength > 0) {
                             _form.Invoke(updDlg, (int) ((readed*1000L)/fullLength));
                         }
                     }
@@ -79,8 +79,11 @@ namespace Sphere {
             } catch {
                 _result = null;
             } finally {
-                if (_form != null) {
-                    _form.Invoke(new CloseFormDelegate(_form.Close));
+                try {
+                    if (_form != null) {
+                        _form.Invoke(new CloseFormDelegate(_form.Close));
+                    }
+                } catch (InvalidOperationException) {
                 }
                 response.Close();
             }

@@ -125,7 +125,8 @@ namespace Syletro.Sphere
 						memoryStream.Write(bytes, 0, readSize);
 						read += readSize;
 
-						if (_form != null)
+						// Without Content-Length (-1) the share is unknown, and the bar waits for the end.
+						if (_form != null && fullSize > 0)
 							_form.Invoke(updateDelegate, (int)((read * 1000L) / fullSize));
 					}
 
@@ -147,9 +148,15 @@ namespace Syletro.Sphere
 			finally
 			{
 				// The form is always closed, even on error, otherwise Application.Run in
-				// DownloadUI would never return.
-				if (_form != null)
-					_form.Invoke(new CloseFormDelegate(_form.Close));
+				// DownloadUI would never return; if the user has closed it already, Invoke throws.
+				try
+				{
+					if (_form != null)
+						_form.Invoke(new CloseFormDelegate(_form.Close));
+				}
+				catch (InvalidOperationException)
+				{
+				}
 
 				response.Close();
 			}
