@@ -31,7 +31,7 @@ namespace Sphere {
                 var request = WebRequest.Create(_url);
                 var response = request.GetResponse();
 
-                var downloadThread = new Thread(() => StreamReader(response)) { IsBackground = true };
+                var downloadThread = new Thread(() => ReadResponse(response)) { IsBackground = true };
 
                 _form = new DownloadForm();
                 _form.SetName(string.Format("Загрузка модуля: {0}", _name));
@@ -46,7 +46,7 @@ namespace Sphere {
             }
         }
 
-        private void StreamReader(WebResponse response) {
+        private void ReadResponse(WebResponse response) {
             try {
                 UpdateProgressDelegate updDlg = _form.SetProgress;
                 using (var inp = response.GetResponseStream()) {

@@ -81,7 +81,7 @@ namespace Syletro.Sphere
 
 				// The reader starts only after the form is shown, so its Invoke calls have a
 				// window handle to marshal to.
-				var thread = new Thread(() => StreamReader(resp)) { IsBackground = true };
+				var thread = new Thread(() => ReadResponse(resp)) { IsBackground = true };
 
 				_form = new DownloadForm();
 				_form.SetName(string.Format(@"Загрузка модуля: {0}", _name));
@@ -103,7 +103,7 @@ namespace Syletro.Sphere
 		/// Извлечение данных из потока
 		/// </summary>
 		/// <param name="response">Поток данных</param>
-		private void StreamReader(WebResponse response)
+		private void ReadResponse(WebResponse response)
 		{
 			try
 			{
