@@ -44,8 +44,7 @@ namespace Sphere {
                     client.Proxy.Credentials = lastCredentials;
                     try {
                         Log.Info("Попытка загрузки с параметрами прокси: realm='{0}', user='{1}', domain='{2}'", realm, credential.UserName, credential.Domain);
-                        var result = client.DownloadData(url);
-                        return result;
+                        return client.DownloadData(url);
                     } catch (WebException we) {
                         if (we.Response is HttpWebResponse && ((HttpWebResponse) we.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired) {
                             continue;

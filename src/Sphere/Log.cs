@@ -72,9 +72,7 @@ namespace Sphere
         private static string GetLogPath()
         {
             string storageDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sphere");
-            string logFileName = Path.Combine(storageDirectory, "edi.loader.log");
-
-            return logFileName;
+            return Path.Combine(storageDirectory, "edi.loader.log");
         }
 
         private static void AppendInternal(string category, string text, params object[] args)

@@ -20,8 +20,7 @@ namespace Sphere
             var reader = new XmlTextReader(stream);
             reader.XmlResolver = null;
             var ser = new XmlSerializer(typeof(ModuleLibrary));
-            var result = (ModuleLibrary)ser.Deserialize(reader);
-            return result;
+            return (ModuleLibrary)ser.Deserialize(reader);
         }
 
         public class Module
